@@ -52,7 +52,7 @@ namespace AxUnit.Runner.Output
                         }
                     ))
                     .ToArray()
-            }, null));
+            }, (JsonSerializerOptions)null));
         }
 
         private string FormatStatus(TestCaseStatus testCaseStatus) => testCaseStatus switch
@@ -114,7 +114,7 @@ namespace AxUnit.Runner.Output
                         }
 
                     }).ToArray()
-            }, null));
+            }, (JsonSerializerOptions)null));
         }
 
         [ExcludeFromCodeCoverage]
