@@ -66,7 +66,6 @@ namespace AX.ST.Semantic.Model
     public enum SemanticUnaryExpressionKind
     {
         AddressOf,
-        Not,
     }
 
     public interface ISemanticExpression : ISemanticNode

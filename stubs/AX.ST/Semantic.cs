@@ -162,8 +162,7 @@ namespace AX.ST.Semantic
                     return Literal(literal.Token);
                 case UnarySyntax unary:
                     var operand = Bind(unary.Operand, scope);
-                    var type = unary.Kind == SemanticUnaryExpressionKind.Not ? operand.Type : new TypeDeclaration("REF_TO " + operand.Type.Name, TypeKind.Reference);
-                    return new UnaryExpression(unary.Kind, operand, unary.Location, type);
+                    return new UnaryExpression(unary.Kind, operand, unary.Location, new TypeDeclaration("REF_TO " + operand.Type.Name, TypeKind.Reference));
                 case CallSyntax call:
                     return BindCall(call, scope);
                 default:

@@ -377,11 +377,6 @@ namespace AX.ST.Syntax.Parser
                 m_Position++;
                 return new LiteralSyntax(first);
             }
-            if (Accept("NOT"))
-            {
-                var operand = Expression();
-                return new UnarySyntax(first.Location.To(operand.Location), SemanticUnaryExpressionKind.Not, operand);
-            }
             if (Is("REF") && m_Tokens[m_Position + 1].Text == "(")
             {
                 m_Position += 2;

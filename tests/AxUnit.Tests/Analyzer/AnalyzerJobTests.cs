@@ -42,7 +42,7 @@ END_NAMESPACE");
         [InlineData("{Testing}", "Warning:AxUnit.InvalidPragma")]
         [InlineData("{Test(x := 1}", "Error:AxUnit.InvalidPragma")]
         [InlineData("{Test()}", "Error:AxUnit.PragmaNotDefined")]
-        [InlineData("{Test(x := NOT 1)}", "Error:AxUnit.NotConstant")]
+        [InlineData("{Test(x := N.T)}", "Error:AxUnit.NotConstant")]
         [InlineData("{Test(x := 1)} {Test(x := INT#1)}", "Error:AxUnit.RedefinedTest")]
         [InlineData("{Test(x := 1, z := 2)}", "Error:ST0003")]
         [InlineData("{Test(x := 70000)}", "Error:ST0004")]
