@@ -127,7 +127,7 @@ namespace AxUnit.Runner
                 File.WriteAllText(options.TempFileWithUuid, currentProcess.Id.ToString());
             }
             
-            return testRunner.RunTests().TestCaseResults.TestResults.SelectMany(tr => tr.TestCases.Where(tc => tc.TestStatus == TestCaseStatus.Failed)).Count();
+            return testRunner.RunTests().TestCaseResults.TestResults.SelectMany(tr => tr.TestCases.Where(tc => tc.TestStatus.IsFailed())).Count();
         }
 
         static List<string> GetValueForArgumentName(IEnumerable<(string argName, List<string> values)> cmdArgs, string argName, bool optional = false)

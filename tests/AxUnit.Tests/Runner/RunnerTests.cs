@@ -124,7 +124,8 @@ namespace AxUnit.Tests.Runner
         public void RunReportsEachTestCaseAndExitsWithTheFailedCount()
         {
             var (code, output, _) = Run("--nologo", "-i", Package());
-            Assert.Equal(1, code);
+            Assert.Equal(2, code);
+            Assert.Contains("Program ended with 2 failed tests", output);
             Assert.Contains("Used engine: AxUnit stand-in target", output);
             Assert.Contains("binaries: " + m_Dir, output);
             Assert.Contains("results:  <not set>", output);
@@ -210,7 +211,7 @@ namespace AxUnit.Tests.Runner
             {
                 var (code, output, error) = Run("--nologo", "-i", Package());
                 Assert.Contains($"Failed to load plugins '{broken}.", error);
-                Assert.Equal(1, code);
+                Assert.Equal(2, code);
                 Assert.Contains("Overall result [failed]", output);
             }
             finally

@@ -74,7 +74,7 @@ namespace AxUnit.Runner.Core.Runner
                 Output.CoverageResultsAvailable(coverageResult);
             }
 
-            Output.RunFinished(testResult.TestResults.SelectMany(r => r.TestCases).Count(tc => tc.TestStatus == TestCaseStatus.Failed));
+            Output.RunFinished(testResult.TestResults.SelectMany(r => r.TestCases).Count(tc => tc.TestStatus.IsFailed()));
             return new TestRunResult(testResult, coverageResult);
         }
 
