@@ -269,8 +269,7 @@ namespace AxUnit.Analyzer
                 if (function.Kind == DeclarationKind.Method)
                 {
                     var containingClass = function.ContainingScope as IDeclaration;
-                    var p = containingClass.Pragmas;
-                    if (p.All(p => !p.Content.Equals("TestFixture", StringComparison.InvariantCultureIgnoreCase)))
+                    if (containingClass.Pragmas.All(p => !p.Content.Equals("TestFixture", StringComparison.InvariantCultureIgnoreCase)))
                     {
                         ReportDiagnostic(containingClass.Symbol.Location, "'{TestFixture}' pragma is required for the class to support the test method '" + function.Name + "'",
                             DiagnosticSeverity.Error, "AxUnit.TestFixturePragma");
@@ -281,8 +280,7 @@ namespace AxUnit.Analyzer
 
         private static ISemanticCallExpression ExtractSemanticCallExpression(IFunctionDeclaration testFunctionCaller)
         {
-            var callExpression = ExtractSemanticCallExpressions(testFunctionCaller).SingleOrDefault();
-            return callExpression;
+            return ExtractSemanticCallExpressions(testFunctionCaller).SingleOrDefault();
         }
 
         private static IEnumerable<ISemanticCallExpression> ExtractSemanticCallExpressions(

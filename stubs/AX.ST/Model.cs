@@ -124,10 +124,8 @@ namespace AX.ST.Semantic.Model.Declarations
     {
         Var,
         VarInput,
-        Input = VarInput,
         Output,
         VarInOut,
-        InputOutput = VarInOut,
         VarTemp,
         VarExternal,
         VarExternalConstant,

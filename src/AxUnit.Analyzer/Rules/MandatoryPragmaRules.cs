@@ -17,14 +17,14 @@ namespace AxUnit.Analyzer.Rules
 
 		public IAnalyzerRule Create(ISemanticTree tree, ReportDiagnostic diagnosticSink, IAxUnitAnalyzerResult result) => new Verifier(tree, diagnosticSink);
 
-		private delegate void trait(ISemanticParameterAssignment parameter, IVariableDeclaration parameterSymbol, ISemanticCallExpression callExpression);
+		private delegate void Trait(ISemanticParameterAssignment parameter, IVariableDeclaration parameterSymbol, ISemanticCallExpression callExpression);
 
 		private class Verifier : IAnalyzerRule
 		{
 			readonly ISemanticTree SemanticTree;
 			ReportDiagnostic m_DiagnosticSink;
 
-			readonly IDictionary<CaseInsensitiveString, trait> ParameterTraits = new Dictionary<CaseInsensitiveString, trait>();
+			readonly IDictionary<CaseInsensitiveString, Trait> ParameterTraits = new Dictionary<CaseInsensitiveString, Trait>();
 
 			public Verifier(ISemanticTree tree, ReportDiagnostic diagnosticSink)
 			{
@@ -60,7 +60,7 @@ namespace AxUnit.Analyzer.Rules
 				}
 			}
 
-			private trait GetTrait(string content)
+			private Trait GetTrait(string content)
 			{
 				if ( ParameterTraits.TryGetValue(content, out var trait))
 					return trait;

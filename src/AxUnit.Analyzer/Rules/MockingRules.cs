@@ -139,14 +139,14 @@ namespace AxUnit.Analyzer.Rules {
             private IEnumerable<IPouDeclaration> CheckArgumentAndReturnFunctionDeclarations(ISemanticExpression argExpression, ILookup<CaseInsensitiveString, IPouDeclaration> functionLookup) {
                 if (argExpression is ISemanticConstantExpression assignmentExpression) {
                     var candidateName = assignmentExpression.Text.Replace("'","");
-                    var matchingFunction = functionLookup[(CaseInsensitiveString) candidateName];
+                    var matchingFunction = functionLookup[candidateName];
 
                     if (matchingFunction.Any()) return matchingFunction;
                     ReportDiagnostic(argExpression.Location, $"Expect name of existing function", DiagnosticSeverity.Error, "AxUnit.LiteralExpected");
                 } else if (argExpression is ISemanticUnaryExpression unaryExpression && unaryExpression.Kind == SemanticUnaryExpressionKind.AddressOf) {
                     var pouDeclaration = TryGetPouDeclaration(this.TryGetIdentifierAccess(unaryExpression.Operand));
                     if (pouDeclaration != null) {
-                        return functionLookup[(CaseInsensitiveString) pouDeclaration.FullyQualifiedName];
+                        return functionLookup[pouDeclaration.FullyQualifiedName];
                     }
 
                     ReportDiagnostic(argExpression.Location, $"Expect name of existing function", DiagnosticSeverity.Error, "AxUnit.LiteralExpected");
@@ -181,14 +181,14 @@ namespace AxUnit.Analyzer.Rules {
             }
 
             private static bool IsRelevantSection(IVariableDeclaration variable) {
-                return variable.Section == Section.Input ||
+                return variable.Section == Section.VarInput ||
                        variable.Section == Section.Output ||
-                       variable.Section == Section.InputOutput ||
+                       variable.Section == Section.VarInOut ||
                        variable.Section == Section.InputDecl;
             }
             
             private static bool IsFbDirectPassingParameter(IVariableDeclaration variable) {
-                return variable.Section == Section.InputOutput;
+                return variable.Section == Section.VarInOut;
             }
         }
 
