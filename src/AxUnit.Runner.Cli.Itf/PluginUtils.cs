@@ -12,7 +12,7 @@ namespace AxUnit.Runner.Cli.Itf
             foreach (var par in expectedParameter)
             {
                 var key = parameter.Keys
-                    .FirstOrDefault(k => k.ToString() == par.Item1);
+                    .FirstOrDefault(k => k == par.Item1);
 
                 if (key == null)
                 {

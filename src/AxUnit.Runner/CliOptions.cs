@@ -4,7 +4,6 @@ using AxUnit.Runner.Core;
 namespace AxUnit.Runner
 {
     sealed class CliOptions
-
     {
         public static IEnumerable<CliOption> GetOptions() => new List<CliOption>
         {

@@ -70,7 +70,7 @@ namespace AxUnit.Runner
                     ErrorCodes.InvalidArgumentsProvided);
             }
 
-            var apps = Directory.GetFiles(options.LoadableDir, "*.app").ToArray();
+            var apps = Directory.GetFiles(options.LoadableDir, "*.app");
 
             if (apps.Length != 1)
                 throw new ExpectedException(
@@ -87,7 +87,7 @@ namespace AxUnit.Runner
 
             var engine = plugin.Create(parameter, resource); 
 
-            ITestRunnerOutput testOutput = options.MachineReadableOutputOnly ? (ITestRunnerOutput)new MachineReadableOutput(App.WriteToStdOut) : new HumanReadableOutput(App.WriteToStdOut); 
+            ITestRunnerOutput testOutput = options.MachineReadableOutputOnly ? new MachineReadableOutput(App.WriteToStdOut) : new HumanReadableOutput(App.WriteToStdOut); 
 
             DirectoryInfo outputDirectory = null;  
 

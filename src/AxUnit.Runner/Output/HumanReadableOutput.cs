@@ -10,7 +10,7 @@ using AxUnit.Runner.Core.Results.TestingResult;
 namespace AxUnit.Runner.Output
 {
     /// <summary>
-    /// Service returns testing result in human readable format. Service has to be initialized with <regin name="writeAction">Action</regin> defining, what to do with result.
+    /// Service returns testing result in human readable format. Service has to be initialized with <c>writeAction</c> defining, what to do with result.
     /// </summary>
     internal sealed class HumanReadableOutput : ITestRunnerOutput
     {
@@ -97,8 +97,7 @@ namespace AxUnit.Runner.Output
 
             var testCaseResults = result
                 .TestResults
-                .SelectMany(tr => tr.TestCases
-                    .Select(tc => tc))
+                .SelectMany(tr => tr.TestCases)
                 .ToArray();
 
             if (testCaseResults.Any(tcr => tcr.TestStatus.IsFailed()))
