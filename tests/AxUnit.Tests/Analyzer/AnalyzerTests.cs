@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AxUnit.Tests.Analyzer
 {
-    public class AnalyzerJobTests
+    public class AnalyzerTests
     {
         private static string Tests(IAxUnitAnalyzerResult result)
         {
@@ -16,7 +16,7 @@ namespace AxUnit.Tests.Analyzer
         }
 
         [Fact]
-        public void Job16_DiscoversTestFunctionsAndPublicFixtureMethodsWithTheirCases()
+        public void DiscoversTestFunctionsAndPublicFixtureMethodsWithTheirCases()
         {
             var (diagnostics, result) = Host.Analyze(@"NAMESPACE A.B
     {Test(x := 1, y := TRUE)}
@@ -47,7 +47,7 @@ END_NAMESPACE");
         [InlineData("{Test(x := 1, z := 2)}", "Error:ST0003")]
         [InlineData("{Test(x := 70000)}", "Error:ST0004")]
         [InlineData("{Test(x := 'one')}", "Error:ST0004")]
-        public void Job17_ReportsFaultyTestPragmasAtThePragma(string pragmas, string expected)
+        public void ReportsFaultyTestPragmasAtThePragma(string pragmas, string expected)
         {
             var (diagnostics, _) = Host.Analyze($@"NAMESPACE N
     {pragmas}
@@ -70,7 +70,7 @@ END_NAMESPACE");
             "Error:AxUnit.DatatypeNotSupported")]
         [InlineData("{TestFixture} CLASS C {Test} METHOD PRIVATE M END_METHOD END_CLASS", "Error:AxUnit.OnlyPublicMethods")]
         [InlineData("CLASS C {Test} METHOD PUBLIC M END_METHOD END_CLASS", "Error:AxUnit.TestFixturePragma")]
-        public void Job18_ChecksTheTestPous(string declaration, string expected)
+        public void ChecksTheTestPous(string declaration, string expected)
         {
             var (diagnostics, _) = Host.Analyze($"NAMESPACE N {declaration} END_NAMESPACE");
 
@@ -78,7 +78,7 @@ END_NAMESPACE");
         }
 
         [Fact]
-        public void Job19_WarnsAboutCallsOfTargetDummies()
+        public void WarnsAboutCallsOfTargetDummies()
         {
             var (diagnostics, _) = Host.Analyze(@"NAMESPACE N
     {target:llvm:no-implementation}
@@ -96,7 +96,7 @@ END_NAMESPACE");
         }
 
         [Fact]
-        public void Job20_ReportsCallsThatLeaveOutAMandatoryParameter()
+        public void ReportsCallsThatLeaveOutAMandatoryParameter()
         {
             var (diagnostics, _) = Host.Analyze(@"NAMESPACE N
     FUNCTION F
@@ -134,7 +134,7 @@ END_NAMESPACE");
 END_NAMESPACE";
 
         [Fact]
-        public void Job21_ResultHoldsTheMocksOfFunctionsFunctionBlocksAndMethods()
+        public void ResultHoldsTheMocksOfFunctionsFunctionBlocksAndMethods()
         {
             var (diagnostics, result) = Host.Analyze(Host.MockLibrary, MockedCode.Replace("{0}", @"
             AxUnit.Mocking.Mock(mockeeFn := 'Ns.Fn', mockFn := 'NS.FAKEFN');
@@ -156,7 +156,7 @@ END_NAMESPACE";
         [InlineData("mockeeFn := 'Ns.Fn', mockFn := 'Ns.WrongFake'", "Error:AxUnit.MissingMockFunction")]
         [InlineData("mockeeFn := 'Ns.Proc', mockFn := 'Ns.FakeFb'", "Error:AxUnit.NotSupported")]
         [InlineData("mockeeFn := 'Ns.I.M', mockFn := 'Ns.Other.FakeM'", "Error:AxUnit.NotSupported")]
-        public void Job21_ReportsMockCallsThatCannotWork(string arguments, string expected)
+        public void ReportsMockCallsThatCannotWork(string arguments, string expected)
         {
             var (diagnostics, _) = Host.Analyze(Host.MockLibrary, MockedCode.Replace("{0}", $"AxUnit.Mocking.Mock({arguments});"));
 
@@ -164,7 +164,7 @@ END_NAMESPACE";
         }
 
         [Fact]
-        public void Job21_WarnsWhenOnlySomeOverloadsOfTheMockeeHaveAMock()
+        public void WarnsWhenOnlySomeOverloadsOfTheMockeeHaveAMock()
         {
             var overload = "NAMESPACE Ns FUNCTION Fn : INT VAR_INPUT a : INT; b : INT; END_VAR END_FUNCTION END_NAMESPACE";
             var (diagnostics, result) = Host.Analyze(Host.MockLibrary, overload,
